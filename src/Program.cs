@@ -253,7 +253,7 @@ namespace SCOMCert
             LogMsg("MoveCert: Looping through User Certs");
             // The loop walks a snapshot taken here, so removing from the user store inside it does
             // not disturb the enumeration.
-            cs = csuser.Certificates;
+            cs.AddRange(csuser.Certificates);
             foreach (X509Certificate2 c in cs)
             {
                 LogMsg("MoveCert: cert=" + c.Subject.ToLower());
