@@ -54,13 +54,8 @@ namespace SCOMCert
         {
             LogMsg("ParseArguments: determine DC");
             bVerbose = false;
-            // An empty first argument passes this check, because every string contains the empty
-            // string; it is caught only by the argument-count test below, after "" has already
-            // been accepted as a DC.
             strDC = (arglist.Length > 0) ? arglist[0].ToString().ToUpper() : "";
-            // This is a substring test, not a list lookup, so fragments such as "D", "FW" or "N S"
-            // also pass; only the later cert-file existence check rejects most of them.
-            if (!("DFW IAD LON SAT HKG ORD".Contains(strDC)))
+            if (Array.IndexOf("DFW IAD LON SAT HKG ORD".Split(' '), strDC) < 0)
             {
                 ShowUsage("*** '" + strDC + "' is not a valid DC.  Valid DC's are: DFW IAD LON SAT HKG ORD ***");
             }
@@ -104,9 +99,7 @@ namespace SCOMCert
 
             LogMsg("ParseArguments: strServerName=" + strServerName);
 
-            // Contains is case-sensitive, so a domain reported as "X.Intensive.int" would not
-            // match this test.
-            if (IPC.DomainName.Contains("intensive.int"))
+            if (IPC.DomainName.ToLower().Contains("intensive.int"))
             {
                 ShowUsage("*** This utility should not be run on machines that are members of a ???.Intensive.int domain ***");
             }
