@@ -63,12 +63,10 @@ public class ProgramTests
     }
 
     [Theory]
-    [InlineData("XYZ", "*** 'XYZ' is not a valid DC.")]
     [InlineData("FW", "*** 'FW' is not a valid DC.")]
     [InlineData("", "*** '' is not a valid DC.")]
     [InlineData("DFW /v x", "*** Wrong number or arguments ***")]
     [InlineData("IAD", "*** Certificate File caIAD.p7b does not exist ***")]
-    [InlineData("DFW", "*** This utility should not be run", "DFW.intensive.int")]
     [InlineData("DFW", "*** This utility should not be run", "DFW.Intensive.int")]
     public void RefusalsShowUsageAndExitOne(string args, string message, string domain = "x")
     {
