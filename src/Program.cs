@@ -38,8 +38,11 @@ namespace SCOMCert
                 if (b == true)
                 {
                     // move cert from Personal to Local Machine store
-                    MoveCert(strServerName);
-                    ImportCertIntoSCOM(strPFX);
+                    if (MoveCert(strServerName))
+                    {
+                        ImportCertIntoSCOM(strPFX);
+                    }
+                    else { Console.WriteLine("   *** No certificate CN=" + strServerName + " found in the Personal store ***"); };
                 }
                 else { LogMsg("   *** Unable to start web browser for Certificate request and installation ***"); };
             }
@@ -221,10 +224,11 @@ namespace SCOMCert
         }
 
         /// <summary>
-        /// Move cert from current user store to machine store
+        /// Move cert from current user store to machine store; returns false if no cert matched
         /// </summary>
-        private static void MoveCert(String svr)
+        private static bool MoveCert(String svr)
         {
+            bool bFound = false;
 
             // Only a certificate whose whole Subject equals exactly "cn=<fqdn>" in lower case
             // matches; a subject with any other RDN is skipped.
@@ -259,13 +263,14 @@ namespace SCOMCert
                     // Each matching certificate overwrites the same PFX file, so with several
                     // matches only the last one is exported and imported.
                     ExportCert(c);
+                    bFound = true;
                 }
             }
 
             LogMsg("MoveCert: closing cert stores");
             csuser.Close();
             csmach.Close();
-
+            return bFound;
         }   // end MoveCert
 
 
@@ -313,11 +318,11 @@ namespace SCOMCert
             }
             catch (Exception)
             {
+                Console.WriteLine("   *** Unable to start " + P.StartInfo.FileName + " ***");
                 P.Dispose();
             }
             LogMsg("ImportCertIntoSCOM: Deleting " + strPFX);
-            // The PFX is deleted even if the import process failed to start. If no certificate
-            // matched in MoveCert, no file was written here.
+            // The PFX is deleted even if the import process failed to start.
             File.Delete(strPFX);
         }
 

@@ -76,12 +76,16 @@ public class ProgramTests
         Assert.Contains("usage: SCOMCert <datacenter> [/v]", output);
     }
 
-    [Fact]
-    public void BrowserThatCannotStartSkipsMoveCert()
+    [Theory]
+    [InlineData("mount -t tmpfs none '/Program Files'; ", "*** Unable to start web browser", "MoveCert")]
+    [InlineData("mount -t tmpfs none '/Program Files'; mkdir -p '/Program Files/Internet Explorer' $XDG_CONFIG_HOME/.mono/certs/My; ln -s /bin/true '/Program Files/Internet Explorer/iexplore.exe'; ",
+        "*** No certificate CN=", "ImportCertIntoSCOM")]
+    [InlineData("PATH=/usr/bin:/bin; ", "*** Unable to start MOMCertImport.exe", "subject=")]
+    public void FailedStepIsReportedAndLaterStepsSkipped(string before, string message, string skipped)
     {
-        var (code, output) = Run("nobrowser", "DFW /v", "mount -t tmpfs none '/Program Files'; ");
+        var (code, output) = Run("failed", "DFW /v", before);
         Assert.Equal(0, code);
-        Assert.Contains("*** Unable to start web browser", output);
-        Assert.DoesNotContain("MoveCert", output);
+        Assert.Contains(message, output);
+        Assert.DoesNotContain(skipped, output);
     }
 }
