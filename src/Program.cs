@@ -33,9 +33,7 @@ namespace SCOMCert
                 InstallCA(strCertFile);
 
                 // request and install certificate through the web browser
-                bool b = false;
-                b = InstallCert(strServerName);
-                if (b == true)
+                if (InstallCert(strServerName))
                 {
                     // move cert from Personal to Local Machine store
                     if (MoveCert(strServerName))
