@@ -55,7 +55,7 @@ namespace SCOMCert
         {
             LogMsg("ParseArguments: determine DC");
             bVerbose = false;
-            strDC = (arglist.Length > 0) ? arglist[0].ToString().ToUpper() : "";
+            strDC = (arglist.Length > 0) ? arglist[0].ToUpper() : "";
             if (Array.IndexOf("DFW IAD LON SAT HKG ORD".Split(' '), strDC) < 0)
             {
                 ShowUsage("*** '" + strDC + "' is not a valid DC.  Valid DC's are: DFW IAD LON SAT HKG ORD ***");
@@ -79,7 +79,7 @@ namespace SCOMCert
 
             // Verbose is set only here, so every LogMsg call before this line prints nothing,
             // whatever flags are given.
-            if ((arglist.Length == 2) && (arglist[1].ToString().ToLower() == "/v")) { bVerbose = true; }
+            if ((arglist.Length == 2) && (arglist[1].ToLower() == "/v")) { bVerbose = true; }
 
             LogMsg("ParseArguments: Check CertFileName");
             // The "???" placeholder is replaced by the resolved DC, so HKG yields the DFW server,
@@ -93,7 +93,7 @@ namespace SCOMCert
             LogMsg("ParseArguments: strCertFile=" + strCertFile);
 
             IPGlobalProperties IPC = IPGlobalProperties.GetIPGlobalProperties();
-            if (IPC.DomainName.ToString() != "")
+            if (IPC.DomainName != "")
             { strServerName = IPC.HostName + "." + IPC.DomainName; }
             else
             { strServerName = IPC.HostName; }
@@ -205,7 +205,7 @@ namespace SCOMCert
             P.StartInfo.Arguments = "https://" + strCertServer + "/certsrv/certreq.asp?s=" + s;
             try
             {
-                LogMsg("InstallCert: Running " + P.StartInfo.FileName + " " + P.StartInfo.Arguments.ToString());
+                LogMsg("InstallCert: Running " + P.StartInfo.FileName + " " + P.StartInfo.Arguments);
                 P.Start();
                 // Blocks until the browser closes, so the user must finish the request and close
                 // the browser before the certificate is moved.
